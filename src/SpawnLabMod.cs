@@ -9,6 +9,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(SpawnLab.SpawnLabMod), "SpawnLab", "1.0.2", null)]
+
 namespace SpawnLab;
 
 public sealed class SpawnLabMod : MelonMod

@@ -1,7 +1,4 @@
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Marker;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using System;
