@@ -121,7 +121,7 @@ public sealed class JobTests
         Assert.Equal(new[] { "Item 01", "Item 02", "Item 03", "Item 04", "Item 05", "Item 06", "Next Page >" }, host.Names);
         host.Select("Next Page >");
         Assert.Equal("All Items (13) [2/3]", host.Title);
-        Assert.Equal(new[] { "Item 07", "< Previous Page", "Next Page >" }, host.Names.Where(name => name == "Item 07" || name.Contains("Page")));
+        Assert.Equal(new[] { "Item 07", "< Previous Page", "Next Page >" }, new[] { host.Names[0], host.Names[^2], host.Names[^1] });
     }
 
     [Fact]
