@@ -180,9 +180,10 @@ internal static class SpawnCatalog
         // The checks run in order and the first match decides, using plain substring tests on
         // lowercased text. For example, a crate whose text holds both "gun" and "tool" becomes
         // Guns, and "combat" matches "bat" if no earlier list hit.
+        // Guns skips text holding "spawn gun", so the spawning tool reaches its Gadgets entry.
         if (ContainsAny(text, "money", "dollar", "bill", "coin", "penny", "nickel", "dime", "quarter", "wallet", "credit card")) return SpawnCategory.Money;
         if (ContainsAny(text, "npc", "enemy", "ford", "nullbody", "crablet", "skeleton", "zombie", "omni", "security", "agent", "peasant", "cultist")) return SpawnCategory.NPCs;
-        if (ContainsAny(text, "rifle", "pistol", "gun", "shotgun", "smg", "revolver", "launcher", "magazine", "ammo", "cartridge")) return SpawnCategory.Guns;
+        if (!text.Contains("spawn gun") && ContainsAny(text, "rifle", "pistol", "gun", "shotgun", "smg", "revolver", "launcher", "magazine", "ammo", "cartridge")) return SpawnCategory.Guns;
         if (ContainsAny(text, "sword", "knife", "blade", "axe", "bat", "crowbar", "dagger", "spear", "hammer", "wrench", "mace", "katana")) return SpawnCategory.Melee;
         if (ContainsAny(text, "vehicle", "car", "kart", "truck", "taxi", "hover", "board", "bike", "plane")) return SpawnCategory.Vehicles;
         if (ContainsAny(text, "tool", "gadget", "utility", "nimbus", "spawn gun", "constrainer", "dev", "capsule", "button")) return SpawnCategory.Gadgets;

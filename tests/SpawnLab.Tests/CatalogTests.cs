@@ -45,6 +45,7 @@ public sealed class CatalogTests
     public void CategorizeTakesTheFirstListThatMatches()
     {
         Assert.Equal(SpawnCategory.Guns, SpawnCatalog.Categorize("Gun Tool", "Pack.Thing", new List<string>()));
+        Assert.Equal(SpawnCategory.Gadgets, SpawnCatalog.Categorize("Spawn Gun", "Pack.SpawnGun", new List<string>()));
         Assert.Equal(SpawnCategory.Money, SpawnCatalog.Categorize("Thing", "Pack.Gun", new List<string> { "coin" }));
         Assert.Equal(SpawnCategory.Misc, SpawnCatalog.Categorize("Thing", "Pack.Thing", new List<string>()));
     }
