@@ -43,9 +43,9 @@ internal static class SpawnService
             AssetSpawner.Register(spawnable);
             // Both nullables are built with hasValue cleared so the spawner sees them as empty
             // rather than as a zero vector or policy id 0.
-            Il2CppSystem.Nullable<Vector3> @override = new Il2CppSystem.Nullable<Vector3>(Vector3.zero) { hasValue = false };
+            Il2CppSystem.Nullable<Vector3> scaleOverride = new Il2CppSystem.Nullable<Vector3>(Vector3.zero) { hasValue = false };
             Il2CppSystem.Nullable<int> policyId = new Il2CppSystem.Nullable<int>(0) { hasValue = false };
-            AssetSpawner.Spawn(spawnable, position, rotation, @override, null, false, policyId, null, null);
+            AssetSpawner.Spawn(spawnable, position, rotation, scaleOverride, null, false, policyId, null, null);
         }
         catch (Exception exception)
         {
