@@ -237,9 +237,8 @@ public sealed class SpawnLabMod : MelonMod
         foreach (var entry in sorted)
         {
             // Each row captures one entry, so clicking spawns the item that row shows.
-            var captured = entry;
-            rows.Add(new MenuRow(captured.Title, Color.white, _ => Spawn(captured),
-                captured.SourceName + "\n" + captured.Barcode));
+            rows.Add(new MenuRow(entry.Title, Color.white, _ => Spawn(entry),
+                entry.SourceName + "\n" + entry.Barcode));
         }
         OpenWindow(parent, $"{title} ({sorted.Count})", rows, 0);
     }
@@ -259,12 +258,11 @@ public sealed class SpawnLabMod : MelonMod
                 () => Queue(() => row.Invoke(page)));
             if (!string.IsNullOrEmpty(row.Tooltip)) created.SetTooltip(row.Tooltip);
         }
-        // The clamped offset is copied so paging callbacks step from the page actually shown.
-        var currentOffset = offset;
+        // Paging callbacks step from the clamped offset, the page actually shown.
         if (offset > 0) page.CreateFunction("< Previous Page", Color.yellow,
-            () => Queue(() => OpenWindow(parent, title, rows, currentOffset - RowsPerPage)));
+            () => Queue(() => OpenWindow(parent, title, rows, offset - RowsPerPage)));
         if (offset + RowsPerPage < rows.Count) page.CreateFunction("Next Page >", Color.yellow,
-            () => Queue(() => OpenWindow(parent, title, rows, currentOffset + RowsPerPage)));
+            () => Queue(() => OpenWindow(parent, title, rows, offset + RowsPerPage)));
         Menu.OpenPage(page);
     }
 
