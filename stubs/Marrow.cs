@@ -69,7 +69,7 @@ namespace Il2CppSLZ.Marrow.Pool
 
         /// <summary>Spawns a registered spawnable; the arguments after the rotation are taken and not used here.</summary>
         public static void Spawn(Spawnable spawnable, Vector3 position, Quaternion rotation, Il2CppSystem.Nullable<Vector3> scaleOverride,
-            object parent, bool ignorePolicy, Il2CppSystem.Nullable<int> groupId, object spawnAction, object despawnAction)
+            object parent, bool ignorePolicy, Il2CppSystem.Nullable<int> policyId, object spawnAction, object despawnAction)
         {
             if (!Registered.Contains(spawnable)) throw new System.InvalidOperationException("The spawnable was not registered.");
             Spawned.Add((spawnable.crateRef.Barcode.ID, position, rotation));
